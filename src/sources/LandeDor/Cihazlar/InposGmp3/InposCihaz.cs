@@ -80,8 +80,13 @@ namespace LandeDor.Cihazlar.InposGmp3
         private SatisSonucu Isle(string komut, SatisIsi is_, Func<string, bool> ara)
         {
             string satir = Sor(komut + json.Serialize(is_));
+            bool iptal = false;
             while (satir.StartsWith("MESAJ "))
-                satir = Sor(ara(satir.Substring(6)) ? "IPTAL" : null);
+            {
+                bool gonder = ara(satir.Substring(6)) && !iptal;
+                iptal |= gonder;
+                satir = Sor(gonder ? "IPTAL" : null);
+            }
             if (satir.StartsWith("HATA ")) throw new CihazHatasi(satir.Substring(5));
             return json.Deserialize<SatisSonucu>(satir);
         }
