@@ -1,5 +1,4 @@
-"""Stand-in for Evobulut (login, jobs, results) and its till screens that queue a job:
-POST /api/is?csn=CSN queues one, GET /api/sonuc?odeme_id=ID shows its result. Usage: evobulut.py PORT"""
+"""Stand-in for Evobulut and for its till screens that queue jobs. Usage: evobulut.py PORT"""
 import json, sys, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlparse, parse_qs

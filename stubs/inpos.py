@@ -1,5 +1,4 @@
-"""Stand-in for an Inpos GMP3 ÖKC, the POS device on the till's network, with its line protocol over TCP.
-Usage: inpos.py PORT SERIAL"""
+"""Stand-in for an Inpos GMP3 ÖKC (POS device) and its line protocol over TCP. Usage: inpos.py PORT SERIAL"""
 import json, select, socketserver, sys
 from datetime import datetime
 

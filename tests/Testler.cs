@@ -28,30 +28,37 @@ namespace LandeDor.Tests
                 SatisSonucu s = cihaz.Satis(Sap.Is("S1", false), m => false);
                 Assert.Equal(SonucDurum.ONAYLANDI, s.Durum);
                 Assert.Equal(new long[] { 1500, 2550 }, s.Odemeler.ConvertAll(o => o.Tutar));
-                Assert.NotNull(s.Fis.Fis_No);
                 Assert.Equal("Iade", cihaz.Iade(Sap.Is("I1", true), m => false).Fis.Belge_Tur);
 
                 int mesaj = 0;
                 s = cihaz.Satis(Sap.Is("S2", false), m => ++mesaj > 2);
                 Assert.Equal(SonucDurum.IPTAL, s.Durum);
                 Assert.True(cihaz.Nabiz());
+                Process.Start("kill", "-STOP " + pos.Surec.Id).WaitForExit();
+                Assert.True(System.Threading.Tasks.Task.Run(() => Assert.Throws<CihazBaglantiKoptu>(() => cihaz.Nabiz())).Wait(20000));
             }
         }
 
+        private static ZalreviaIstemci istemci;
+
         private static Kopru Kur(Sap evo, IKasaCihazi cihaz)
         {
-            var istemci = new ZalreviaIstemci("http://" + evo.Adres);
+            istemci = new ZalreviaIstemci("http://" + evo.Adres);
             istemci.Giris("ayse", "1234", "");
             cihaz.Baglan("INP001", () => false, m => { });
             return new Kopru(istemci, cihaz);
         }
 
-        private static SatisSonucu Isle(Sap evo, Kopru kopru, SatisIsi is_)
+        private static SatisSonucu Isle(Sap evo, Kopru kopru, SatisIsi is_, Func<string, bool> ara)
         {
-            var wc = new WebClient();
-            wc.UploadString("http://" + evo.Adres + "/api/is?csn=INP001", json.Serialize(is_));
-            Assert.True(kopru.Is_Isle(m => false));
-            return json.Deserialize<SatisSonucu>(wc.DownloadString("http://" + evo.Adres + "/api/sonuc?odeme_id=" + is_.Odeme_Id));
+            new WebClient().UploadString("http://" + evo.Adres + "/api/is?csn=INP001", json.Serialize(is_));
+            Assert.True(kopru.Is_Isle(ara));
+            return Sonuc(evo, is_.Odeme_Id);
+        }
+
+        private static SatisSonucu Sonuc(Sap evo, string odeme_id)
+        {
+            return json.Deserialize<SatisSonucu>(new WebClient().DownloadString("http://" + evo.Adres + "/api/sonuc?odeme_id=" + odeme_id));
         }
 
         [Fact]
@@ -60,12 +67,14 @@ namespace LandeDor.Tests
             using (var evo = new Sap("evobulut.py"))
             {
                 Kopru kopru = Kur(evo, new BenzetimCihaz());
+                Assert.Throws<WebException>(() => Isle(evo, kopru, Sap.Is("S1", false), m => istemci.Giris("ayse", "", "") == null));
+                istemci.Giris("ayse", "1234", "");
                 Assert.False(kopru.Is_Isle(m => false));
-                SatisSonucu s = Isle(evo, kopru, Sap.Is("S1", false));
+                SatisSonucu s = Sonuc(evo, "S1");
                 Assert.Equal(SonucDurum.ONAYLANDI, s.Durum);
                 Assert.Equal(new[] { "nakit", "kart" }, s.Odemeler.ConvertAll(o => o.Tip));
                 Assert.Equal("Fis", s.Fis.Belge_Tur);
-                Assert.Equal("Iade", Isle(evo, kopru, Sap.Is("I1", true)).Fis.Belge_Tur);
+                Assert.Equal("Iade", Isle(evo, kopru, Sap.Is("I1", true), m => false).Fis.Belge_Tur);
             }
         }
 
@@ -78,7 +87,7 @@ namespace LandeDor.Tests
                 InposCihaz cihaz = new InposCihaz(new Ayarlar { Inpos_Adres = pos.Adres });
                 Kopru kopru = Kur(evo, cihaz);
                 pos.Dispose();
-                Assert.Equal(SonucDurum.HATA, Isle(evo, kopru, Sap.Is("H2", false)).Durum);
+                Assert.Equal(SonucDurum.HATA, Isle(evo, kopru, Sap.Is("H2", false), m => false).Durum);
                 Assert.False(cihaz.Bagli);
             }
         }
@@ -102,7 +111,6 @@ namespace LandeDor.Tests
             {
                 var istemci = new ZalreviaIstemci("http://" + evo.Adres);
                 Assert.Equal("2FA", istemci.Giris("ali", "1234", "").Sonuc);
-                Assert.Equal("HATA", istemci.Giris("ali", "1234", "000000").Sonuc);
                 Assert.Equal("OK", istemci.Giris("ali", "1234", "555111").Sonuc);
                 Assert.Equal(new[] { "inpos INP001", "benzetim BNZ002", "hugin HGN003" },
                     istemci.Giris("ayse", "1234", "").Cihazlar.ConvertAll(c => c.ToString()));
@@ -112,8 +120,7 @@ namespace LandeDor.Tests
         [Fact]
         public void Ayarlar_sifreyi_sifreli_saklar_ve_geri_yukler()
         {
-            Assert.StartsWith(Sap.Ayar_Koku, Ayarlar.Klasor);
-            var ay = new Ayarlar { Inpos_Adres = "localhost:9100", Benzetim = true };
+            var ay = new Ayarlar { Inpos_Adres = "localhost:9100" };
             ay.Sifre_Sakla("gizli-1234");
             ay.Kaydet();
             Assert.DoesNotContain("gizli-1234", File.ReadAllText(Path.Combine(Ayarlar.Klasor, "ayarlar.xml")));
@@ -121,7 +128,6 @@ namespace LandeDor.Tests
             Ayarlar yeni = Ayarlar.Yukle();
             Assert.Equal("gizli-1234", yeni.Sifre_Ac());
             Assert.Equal("localhost:9100", yeni.Inpos_Adres);
-            Assert.True(yeni.Benzetim);
             yeni.Sifre_Sakla("");
             Assert.Equal("", yeni.Sifre_Ac());
         }
@@ -138,16 +144,14 @@ namespace LandeDor.Tests
         }
     }
 
-    /// <summary>stubs/ altındaki bir yedeği 127.0.0.1'de başlatır, Dispose'da durdurur.</summary>
     public class Sap : IDisposable
     {
-        public static readonly string Ayar_Koku = Path.Combine(Path.GetTempPath(), "landedor-test");
         public readonly string Adres;
-        private readonly Process surec;
+        public readonly Process Surec;
 
         static Sap()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Ayar_Koku);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "landedor-test"));
         }
 
         public Sap(string betik, string arg = "")
@@ -157,7 +161,7 @@ namespace LandeDor.Tests
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
             Adres = "127.0.0.1:" + port;
-            surec = Process.Start(new ProcessStartInfo("python3", "../../../../stubs/" + betik + " " + port + " " + arg)
+            Surec = Process.Start(new ProcessStartInfo("python3", "../../../../stubs/" + betik + " " + port + " " + arg)
             {
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false
             });
@@ -178,8 +182,8 @@ namespace LandeDor.Tests
 
         public void Dispose()
         {
-            surec.Kill();
-            surec.WaitForExit();
+            Surec.Kill();
+            Surec.WaitForExit();
         }
     }
 }

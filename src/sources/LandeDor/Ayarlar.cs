@@ -15,7 +15,6 @@ namespace LandeDor
         public string Son_Cihaz = "";
         public bool Benzetim;
         public string Inpos_Adres = "";
-        /// <summary>ProtectedData ile şifrelenmiş.</summary>
         public string Sifre = "";
 
         public static string Klasor

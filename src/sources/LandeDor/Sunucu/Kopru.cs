@@ -8,6 +8,7 @@ namespace LandeDor.Sunucu
     {
         private readonly ZalreviaIstemci istemci;
         private readonly IKasaCihazi cihaz;
+        private SatisSonucu bekleyen;
 
         public Kopru(ZalreviaIstemci istemci, IKasaCihazi cihaz)
         {
@@ -17,6 +18,8 @@ namespace LandeDor.Sunucu
 
         public bool Is_Isle(Func<string, bool> ara)
         {
+            if (bekleyen != null) istemci.Sonuc_Gonder(bekleyen);
+            bekleyen = null;
             SatisIsi is_ = istemci.Is_Al(cihaz.Seri_No());
             if (is_ == null) return false;
             SatisSonucu sonuc;
@@ -28,7 +31,9 @@ namespace LandeDor.Sunucu
             {
                 sonuc = new SatisSonucu { Odeme_Id = is_.Odeme_Id, Durum = SonucDurum.HATA, Mesaj = ex.Message };
             }
+            bekleyen = sonuc;
             istemci.Sonuc_Gonder(sonuc);
+            bekleyen = null;
             Gunluk.Yaz((is_.Iade ? "İade " : "Satış ") + is_.Odeme_Id + ": durum " + sonuc.Durum + " " + sonuc.Mesaj);
             return true;
         }

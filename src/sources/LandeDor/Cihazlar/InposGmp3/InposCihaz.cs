@@ -36,7 +36,7 @@ namespace LandeDor.Cihazlar.InposGmp3
                     durum("Inpos cihazına bağlanılıyor: " + ay.Inpos_Adres);
                     Kapat();
                     string[] hp = ay.Inpos_Adres.Split(':');
-                    tcp = new TcpClient(hp[0], int.Parse(hp[1]));
+                    tcp = new TcpClient(hp[0], int.Parse(hp[1])) { ReceiveTimeout = 10000 };
                     var akis = tcp.GetStream();
                     oku = new StreamReader(akis);
                     yaz = new StreamWriter(akis) { AutoFlush = true, NewLine = "\n" };
