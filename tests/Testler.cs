@@ -39,11 +39,11 @@ namespace LandeDor.Tests
             }
         }
 
-        private static ZalreviaIstemci istemci;
+        private static EvobulutIstemci istemci;
 
         private static Kopru Kur(Sap evo, IKasaCihazi cihaz)
         {
-            istemci = new ZalreviaIstemci("http://" + evo.Adres);
+            istemci = new EvobulutIstemci("http://" + evo.Adres);
             istemci.Giris("ayse", "1234", "");
             cihaz.Baglan("INP001", () => false, m => { });
             return new Kopru(istemci, cihaz);
@@ -97,10 +97,10 @@ namespace LandeDor.Tests
         {
             using (var evo = new Sap("evobulut.py"))
             {
-                GirisSonucu g = new ZalreviaIstemci("http://" + evo.Adres).Giris("ali", "yanlis", "");
+                GirisSonucu g = new EvobulutIstemci("http://" + evo.Adres).Giris("ali", "yanlis", "");
                 Assert.Equal("HATA", g.Sonuc);
                 Assert.Equal("Kullanıcı kodu ya da şifre yanlış.", g.Mesaj);
-                Assert.Throws<WebException>(() => new ZalreviaIstemci("http://" + evo.Adres).Is_Al("INP001"));
+                Assert.Throws<WebException>(() => new EvobulutIstemci("http://" + evo.Adres).Is_Al("INP001"));
             }
         }
 
@@ -109,7 +109,7 @@ namespace LandeDor.Tests
         {
             using (var evo = new Sap("evobulut.py"))
             {
-                var istemci = new ZalreviaIstemci("http://" + evo.Adres);
+                var istemci = new EvobulutIstemci("http://" + evo.Adres);
                 Assert.Equal("2FA", istemci.Giris("ali", "1234", "").Sonuc);
                 Assert.Equal("OK", istemci.Giris("ali", "1234", "555111").Sonuc);
                 Assert.Equal(new[] { "inpos INP001", "benzetim BNZ002", "hugin HGN003" },

@@ -11,7 +11,7 @@ namespace LandeDor.Formlar
     {
         public class Oturum
         {
-            public ZalreviaIstemci Istemci;
+            public EvobulutIstemci Istemci;
             public GirisSonucu Giris;
             public CihazBilgi Cihaz;
         }
@@ -19,7 +19,7 @@ namespace LandeDor.Formlar
         public Oturum Sonuc;
 
         private readonly Ayarlar ay;
-        private ZalreviaIstemci istemci;
+        private EvobulutIstemci istemci;
         private GirisSonucu giris;
         private bool otomatik;
 
@@ -169,7 +169,7 @@ namespace LandeDor.Formlar
 
             try
             {
-                istemci = new ZalreviaIstemci(adres);
+                istemci = new EvobulutIstemci(adres);
                 GirisSonucu sonuc = await Task.Run(() => istemci.Giris(kul, sifre, kod));
                 lblDurum.ForeColor = Color.DarkRed;
 

@@ -6,11 +6,11 @@ namespace LandeDor.Sunucu
     /// <summary>Evobulut'un kuyruktaki işini cihazda yürütür, sonucunu geri gönderir.</summary>
     public class Kopru
     {
-        private readonly ZalreviaIstemci istemci;
+        private readonly EvobulutIstemci istemci;
         private readonly IKasaCihazi cihaz;
         private SatisSonucu bekleyen;
 
-        public Kopru(ZalreviaIstemci istemci, IKasaCihazi cihaz)
+        public Kopru(EvobulutIstemci istemci, IKasaCihazi cihaz)
         {
             this.istemci = istemci;
             this.cihaz = cihaz;

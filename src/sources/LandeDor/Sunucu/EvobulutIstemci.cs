@@ -7,13 +7,13 @@ using System.Web.Script.Serialization;
 namespace LandeDor.Sunucu
 {
     /// <summary>Evobulut sunucusunun HTTP istemcisi.</summary>
-    public class ZalreviaIstemci
+    public class EvobulutIstemci
     {
         private readonly string adres;
         private string anahtar = "";
         private readonly JavaScriptSerializer json = new JavaScriptSerializer();
 
-        public ZalreviaIstemci(string adres)
+        public EvobulutIstemci(string adres)
         {
             this.adres = adres;
         }
