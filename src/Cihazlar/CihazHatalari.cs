@@ -1,5 +1,4 @@
 using System;
-using LandeDor.Sunucu;
 
 namespace LandeDor.Cihazlar
 {
