@@ -40,7 +40,7 @@ namespace LandeDor.Cihazlar.Benzetim
                     return SatisSonucu.Iptal(is_.Odeme_Id, "İade POS cihazında iptal edildi.");
                 Thread.Sleep(ADIM_MS);
             }
-            if (is_.Odemeler.Exists(delegate (OdemeParcasi o) { return o.Tip != "nakit"; }))
+            if (is_.Odemeler.Exists(o => o.Tip != "nakit"))
             {
                 ara("Kart iadesi banka uygulamasında yapılıyor (benzetim).");
                 Thread.Sleep(ADIM_MS * 2);
@@ -96,10 +96,9 @@ namespace LandeDor.Cihazlar.Benzetim
                     Banka_Adi = od.Tip == "nakit" ? "" : "Benzetim Bankası"
                 });
             }
-            int fn = Interlocked.Increment(ref fis_no);
             sonuc.Fis = new FisBilgi
             {
-                Fis_No = fn.ToString(),
+                Fis_No = Interlocked.Increment(ref fis_no).ToString(),
                 Z_No = "1",
                 Eku_No = "1",
                 Tarih = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"),
