@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using LandeDor.Cihazlar;
 using LandeDor.Cihazlar.Benzetim;
@@ -35,7 +36,7 @@ namespace LandeDor.Tests
                 Assert.Equal(SonucDurum.IPTAL, s.Durum);
                 Assert.True(cihaz.Nabiz());
                 Process.Start("kill", "-STOP " + pos.Surec.Id).WaitForExit();
-                Assert.True(System.Threading.Tasks.Task.Run(() => Assert.Throws<CihazBaglantiKoptu>(() => cihaz.Nabiz())).Wait(20000));
+                Assert.True(Task.Run(() => Assert.Throws<CihazBaglantiKoptu>(() => cihaz.Nabiz())).Wait(20000));
             }
         }
 
